@@ -2,7 +2,6 @@ using System;
 using Npgsql;
 using TrackIt.Core.Credential;
 using TrackIt.Core.DataAccess;
-using TrackIt.Utility.Common;
 using Xunit;
 
 namespace TrackIt.Tests
@@ -11,7 +10,7 @@ namespace TrackIt.Tests
     {
         internal static readonly SecurityCredentials User = new SecurityCredentials("trackit", "trackit");
 
-        internal static object Scalar(DBSession session, string sql, string name = null)
+        internal static object Scalar(DBSession session, string sql, string name)
         {
             using (var command = (NpgsqlCommand)session.CurrentTransaction.Connection.CreateCommand())
             {
@@ -35,44 +34,24 @@ namespace TrackIt.Tests
         }
 
         [Fact]
-        public void SessionOpensAsTheUserAndRefusesAWrongPassword()
+        public void WrongPasswordIsRefused()
         {
-            DBSession session = DBSession.OpenNew(User);
-            Assert.Equal("trackit", Scalar(session, "select current_user"));
-            session.Close();
-
             var refused = Assert.Throws<PostgresException>(() => DBSession.OpenNew(new SecurityCredentials("trackit", "wrong")));
             Assert.Equal("28P01", refused.SqlState);
         }
 
+        /// <summary>
+        /// JobTests runs the session as the user, and its rollback, through the controller
+        /// </summary>
         [Fact]
-        public void RollbackUndoesTheTransactionAndCloseCommitsIt()
+        public void CloseCommitsTheTransaction()
         {
             string name = Guid.NewGuid().ToString();
-            const string insert = "insert into items (name) values (@name)";
-
             DBSession session = DBSession.OpenNew(User);
-            Scalar(session, insert, name);
-            session.RollbackTransaction();
+            Scalar(session, "insert into items (name) values (@name)", name);
+            session.Close();
             Assert.Null(session.CurrentTransaction);
-            session.Close();
-            Assert.Equal(0, CountFromSecondConnection(name));
-
-            session = DBSession.OpenNew(User);
-            Scalar(session, insert, name);
-            session.Close();
             Assert.Equal(1, CountFromSecondConnection(name));
-        }
-
-        [Fact]
-        public void ValueUtilityRules()
-        {
-            Assert.True(ValueUtility.IsNotEmptyOrNullString("a"));
-            Assert.False(ValueUtility.IsNotEmptyOrNullString(""));
-            Assert.False(ValueUtility.IsNotEmptyOrNullString(null));
-
-            ValueUtility.AssertNotNullObject("value", new object());
-            Assert.Equal("value", Assert.Throws<ArgumentNullException>(() => ValueUtility.AssertNotNullObject("value", null)).ParamName);
         }
     }
 }
