@@ -88,7 +88,7 @@ namespace Example
         public List<string> List(int limit)
         {
             var items = new List<string>();
-            using (DbCommand command = Command("select name from items order by id limit @value", limit))
+            using (DbCommand command = Command("select name from items order by id desc limit @value", limit))
             using (DbDataReader reader = command.ExecuteReader())
             {
                 while (reader.Read())
