@@ -24,6 +24,7 @@ namespace TrackIt.Tests
         public readonly Mock<HttpCachePolicyBase> Cache = new Mock<HttpCachePolicyBase>();
         public readonly MemoryStream Body = new MemoryStream();
         public readonly StringWriter Output = new StringWriter();
+        public IController Controller;
 
         static FakeRequest()
         {
@@ -78,7 +79,7 @@ namespace TrackIt.Tests
             }
 
             var requestContext = new RequestContext(context.Object, routeData);
-            IController controller = new TestControllerFactory().CreateController(requestContext, controllerName);
+            IController controller = Controller = new TestControllerFactory().CreateController(requestContext, controllerName);
             controller.Execute(requestContext);
             return controller;
         }

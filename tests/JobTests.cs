@@ -179,6 +179,11 @@ namespace TrackIt.Tests
             var controller = (TestController)request.Run("Test", "Database");
             Assert.Equal("{\"success\":true,\"data\":\"trackit\"}", request.Output.ToString());
             Assert.Null(((DBSession)controller.Seen[0]).CurrentTransaction);
+
+            request = SignedIn();
+            request.Params["fail"] = "action failed";
+            Assert.Throws<InvalidOperationException>(() => request.Run("Test", "Database"));
+            Assert.Null(((DBSession)((TestController)request.Controller).Seen[0]).CurrentTransaction);
         }
 
         [Fact]

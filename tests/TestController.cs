@@ -1,3 +1,4 @@
+using System;
 using System.Web.Mvc;
 using TrackIt.Application.Web.Framework.Mvc;
 using TrackIt.Application.Web.Framework.Mvc.Attribute;
@@ -55,6 +56,11 @@ namespace TrackIt.Tests
         {
             var service = (TestService)Service;
             Seen = service.Mirrored();
+            if (Request["fail"] != null)
+            {
+                throw new InvalidOperationException(Request["fail"]);
+            }
+
             return JsonSuccessResult(service.Scalar("select current_user", null));
         }
 

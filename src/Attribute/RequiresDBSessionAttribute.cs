@@ -26,6 +26,30 @@ namespace TrackIt.Application.Web.Framework.Mvc.Attribute
         }
 
         /// <summary>
+        /// An exception that no filter handles skips the result and OnResultExecuted, so the
+        /// session's transaction is rolled back and the session closed here.
+        /// </summary>
+        public override void OnActionExecuted(ActionExecutedContext filterContext)
+        {
+            var controller = filterContext.Controller as TrackItBaseController;
+            if (controller != null && controller.DatabaseSession != null && filterContext.Exception != null && !filterContext.ExceptionHandled)
+            {
+                try
+                {
+                    if (controller.DatabaseSession.CurrentTransaction != null)
+                    {
+                        controller.DatabaseSession.RollbackTransaction();
+                    }
+                }
+                finally
+                {
+                    controller.DatabaseSession.Close();
+                    controller.DatabaseSession = null;
+                }
+            }
+        }
+
+        /// <summary>
         /// Closes after the result has executed, so views can still read from the session while
         /// they render.
         /// </summary>
