@@ -56,9 +56,11 @@ namespace TrackIt.Application.Web.Framework.Mvc
         {
 			string mime = "application/octet-stream";
 			string ext = Path.GetExtension(Filename).ToLower();
-			RegistryKey rk = Registry.ClassesRoot.OpenSubKey(ext);
+			using (RegistryKey rk = Registry.ClassesRoot.OpenSubKey(ext))
+			{
 				if (rk != null && rk.GetValue("Content Type") != null)
 					mime = rk.GetValue("Content Type").ToString();
+			}
 
             return mime;
 		}
