@@ -79,9 +79,9 @@ namespace TrackIt.Tests
             }
 
             var requestContext = new RequestContext(context.Object, routeData);
-            IController controller = Controller = new TestControllerFactory().CreateController(requestContext, controllerName);
-            controller.Execute(requestContext);
-            return controller;
+            Controller = new TestControllerFactory().CreateController(requestContext, controllerName);
+            Controller.Execute(requestContext);
+            return Controller;
         }
     }
 
